@@ -3,7 +3,6 @@ using System.Collections.Generic;
 using Microsoft.Xna.Framework;
 using Microsoft.Xna.Framework.Audio;
 using Microsoft.Xna.Framework.Content;
-using Microsoft.Xna.Framework.GamerServices;
 using Microsoft.Xna.Framework.Graphics;
 using Microsoft.Xna.Framework.Input;
 using Microsoft.Xna.Framework.Media;
@@ -99,6 +98,7 @@ namespace Chess
 			graphics = new GraphicsDeviceManager(this);
 
 			graphics.PreferMultiSampling = true;
+			graphics.PreparingDeviceSettings += (sender, e) => e.GraphicsDeviceInformation.PresentationParameters.MultiSampleCount = 4;
 			graphics.PreferredBackBufferWidth = 1024;
 			graphics.PreferredBackBufferHeight = 768;
 
@@ -189,7 +189,7 @@ namespace Chess
 
         private void CreateCamera()
 		{
-			float aspectRatio = graphics.GraphicsDevice.Viewport.Width /
+			float aspectRatio = (float)graphics.GraphicsDevice.Viewport.Width /
 							graphics.GraphicsDevice.Viewport.Height;
 
 			// notice the low near clipping plane distance
@@ -326,8 +326,8 @@ namespace Chess
 
 		private void DrawModels()
 		{
-			GraphicsDevice.RenderState.AlphaBlendEnable = false;
-			GraphicsDevice.RenderState.DepthBufferEnable = true;
+			GraphicsDevice.BlendState = BlendState.Opaque;
+			GraphicsDevice.DepthStencilState = DepthStencilState.Default;
 
 			// Squares
 			for (int I = 0; I < 8; I++)
@@ -387,15 +387,13 @@ namespace Chess
 
 		private void DrawMessage(GameTime time)
 		{
-			spriteBatch.Begin(SpriteBlendMode.AlphaBlend, 
-				SpriteSortMode.BackToFront, 
-				SaveStateMode.SaveState);
+			spriteBatch.Begin(SpriteSortMode.BackToFront, BlendState.AlphaBlend);
 			spriteBatch.Draw(Content.Load<Texture2D>("bg"), Vector2.Zero, Color.White);
 
 			spriteBatch.Draw(Content.Load<Texture2D>("HelpIcon"), new Vector2(graphics.GraphicsDevice.Viewport.Width - 34, 5), Color.White);
 
 			string welcome;
-			if (time.TotalRealTime.TotalSeconds < 30 && !TheUserClicked)
+			if (time.TotalGameTime.TotalSeconds < 30 && !TheUserClicked)
 			{
 				welcome = "Welcome to Supernatural 3d Chess!\nFirst select a pawn and then the square you want to move it to, even if it's occupied by another pawn.\n" +
 					"To move the camera around use the arrows & to zoom-in/out use the Z and X keys respectively.\nDuring the game, notification messages will appear here. Enjoy!";
@@ -412,8 +410,7 @@ namespace Chess
 		{
 			Vector2 textShift = new Vector2(1, 1);
 
-			spriteBatch.Begin(SpriteBlendMode.AlphaBlend,
-				SpriteSortMode.BackToFront, SaveStateMode.SaveState);
+			spriteBatch.Begin(SpriteSortMode.BackToFront, BlendState.AlphaBlend);
 
 			// the model under the cursor if there is one
 			if (pickedModelName != null)
@@ -457,9 +454,10 @@ namespace Chess
 		{
 			HelpButton();
 
+			KeyboardState LastKeyboardState = CurrentKeyboardState;
 			CurrentKeyboardState = Keyboard.GetState();
 			
-			if (CurrentKeyboardState.IsKeyDown(Keys.G))
+			if (CurrentKeyboardState.IsKeyDown(Keys.G) && LastKeyboardState.IsKeyUp(Keys.G))	// once per press, when G goes down
             {
 				GodMode = !GodMode;
 				if (GodMode)
@@ -486,6 +484,7 @@ namespace Chess
 
             if (CurrentMouseState.X > graphics.GraphicsDevice.Viewport.Width - 34 && CurrentMouseState.X < graphics.GraphicsDevice.Viewport.Width && CurrentMouseState.Y > 0 && CurrentMouseState.Y < 34 && CurrentMouseState.LeftButton == ButtonState.Pressed)
             {
+				TheUserClicked = true;								// the help replaces the welcome text
 				lastMessage = "G key:       Turns on/off God Mode\nArrows:      Controls the angle of the camera\nZ, X keys:   Control the zoom of the camera\nGamePlay:    First select a pawn and then the square you want to move it on.";
 			}
 		}
@@ -658,7 +657,7 @@ namespace Chess
 											case Force.King:
 												aChessmanIsSelected = false;
 												this.Initialize();
-												break;
+												return;									// a new game: the rest of this move belongs to the old board
 										}
 										Chessboard[SelectedI, SelectedJ] = new ChessboardSquare();
 									}

@@ -1,0 +1,215 @@
+using System.Collections.Generic;
+using System.Diagnostics;
+using System.Linq;
+using Chess;
+using Microsoft.Xna.Framework;
+using Microsoft.Xna.Framework.Graphics;
+using Microsoft.Xna.Framework.Input;
+using Xunit;
+
+namespace ChessTests
+{
+	/// <summary>One test for each job the game offers, played in a new game with the mouse and keys.</summary>
+	[Collection("Chess")]
+	public class JobTests
+	{
+		readonly RunningGame chess;
+
+		public JobTests(RunningGame chess)
+		{
+			this.chess = chess;
+			chess.NewGame();
+		}
+
+		// squares and chessmen stand at (I*20, 0, J*20): a chessman is clicked on its middle,
+		// a square beside the chessman that may stand on it
+		static Vector3 ChessmanAt(int I, int J) => new Vector3(I * 20, 10, J * 20);
+		static Vector3 SquareAt(int I, int J) => new Vector3(I * 20 + 7, 0, J * 20);
+
+		static string[][] LastBoard(RunningGame chess)
+		{
+			string board = chess.Printed.Split("CHESSBOARD START").Last();
+			return board.Split('\n').Where(line => line.Contains('|')).Take(8)
+				.Select(line => line.Split('|').Take(8).Select(square => square.Trim()).ToArray()).ToArray();
+		}
+
+		static int BoardsPrinted(RunningGame chess) => chess.Printed.Split("CHESSBOARD END").Length - 1;
+
+		static string Message(RunningGame chess) => chess.Get<string>("lastMessage");
+
+		static ChessboardSquare[] Highlighted(RunningGame chess) => chess.Get<List<ChessboardSquare>>("movesm").ToArray();
+
+		static ChessboardSquare[] Squares(RunningGame chess, params (int I, int J)[] squares)
+		{
+			ChessboardSquare[,] board = chess.Get<ChessboardSquare[,]>("Chessboard");
+			return squares.Select(s => board[s.I, s.J]).ToArray();
+		}
+
+		// clicks a chessman and then a square, and waits for the board the move prints
+		static void Move(RunningGame chess, (int I, int J) from, (int I, int J) to)
+		{
+			int printed = BoardsPrinted(chess);
+			chess.Click(ChessmanAt(from.I, from.J));
+			chess.Click(SquareAt(to.I, to.J));
+			Assert.True(chess.Until(() => BoardsPrinted(chess) > printed), "the move was not made");
+		}
+
+		[Fact]
+		public void StartLoadsPickableModelsAndPrintsTheStartBoard()
+		{
+			foreach (string models in new[] { "Squares", "Pawns", "Knights", "Bishops", "Rooks", "Kings", "Queens" })
+			{
+				foreach (object item in chess.Get<System.Array>(models))
+				{
+					Model model = (Model)item.GetType().GetProperty("Model").GetValue(item);
+					Dictionary<string, object> tag = Assert.IsType<Dictionary<string, object>>(model.Tag);
+					Assert.NotEmpty((Vector3[])tag["Vertices"]);
+					Assert.IsType<BoundingSphere>(tag["BoundingSphere"]);
+				}
+			}
+
+			string[][] board = LastBoard(chess);
+			string[] backRow = { "Rook", "Knight", "Bishop", "King", "Queen", "Bishop", "Knight", "Rook" };
+			Assert.Equal(backRow, board[0]);
+			Assert.All(new[] { board[1], board[6] }, row => Assert.All(row, square => Assert.Equal("Pawn", square)));
+			Assert.All(board.Skip(2).Take(4), row => Assert.All(row, square => Assert.Equal("", square)));
+			Assert.Equal(backRow, board[7]);
+		}
+
+		[Fact]
+		public void CameraKeysTurnZoomAndReset()
+		{
+			Matrix view = chess.Get<Matrix>("ViewMatrix");
+
+			chess.Press(Keys.Right);
+			chess.Press(Keys.W);
+			Assert.True(chess.Get<float>("cameraRotation") > 180);
+			Assert.True(chess.Get<float>("cameraArc") > -30);
+			Assert.NotEqual(view, chess.Get<Matrix>("ViewMatrix"));
+
+			chess.Set("cameraDistance", 990f);
+			chess.Press(Keys.Z, 400);
+			Assert.Equal(1000, chess.Get<float>("cameraDistance"));
+			chess.Set("cameraDistance", 40f);
+			chess.Press(Keys.X, 400);
+			Assert.Equal(30, chess.Get<float>("cameraDistance"));
+
+			chess.Press(Keys.R);
+			Assert.Equal((-30f, 180f, 300f),
+				(chess.Get<float>("cameraArc"), chess.Get<float>("cameraRotation"), chess.Get<float>("cameraDistance")));
+			Assert.Equal(view, chess.Get<Matrix>("ViewMatrix"));
+		}
+
+		[Fact]
+		public void PointerNamesWhatIsUnderIt()
+		{
+			chess.Point(chess.ScreenOf(ChessmanAt(6, 3)));
+			Assert.True(chess.Until(() => chess.Get<string>("pickedModelName") == "White Pawn"));
+			chess.Point(chess.ScreenOf(SquareAt(4, 3)));
+			Assert.True(chess.Until(() => chess.Get<string>("pickedModelName") == "Square"));
+		}
+
+		[Fact]
+		public void SelectingHighlightsLegalSquaresOfTheSideToPlay()
+		{
+			chess.Click(ChessmanAt(6, 3));
+			Assert.Equal(Squares(chess, (5, 3), (4, 3)), Highlighted(chess));
+
+			chess.Click(ChessmanAt(1, 3));
+			Assert.Equal("It's the other player's turn.", Message(chess));
+
+			chess.Click(ChessmanAt(7, 0));
+			Assert.Equal("This pawn cannot move. Please select another one.", Message(chess));
+		}
+
+		[Fact]
+		public void MovingAnimatesThePiecePrintsTheBoardAndPassesTheTurn()
+		{
+			chess.Click(SquareAt(4, 3));
+			Assert.Equal("Please select a pawn first.", Message(chess));
+
+			chess.Click(ChessmanAt(6, 3));
+			chess.Click(SquareAt(3, 3));
+			Assert.Equal("This move is not available.", Message(chess));
+
+			Stopwatch watch = Stopwatch.StartNew();
+			chess.Click(SquareAt(4, 3));
+			Assert.True(chess.Until(() => BoardsPrinted(chess) == 2));
+			Assert.InRange(watch.Elapsed.TotalSeconds, 0.5, 2.5);
+			Assert.InRange(Vector3.Distance(new Vector3(80, 0, 60), chess.Get<Chessman[,]>("Pawns")[1, 3].WorldTransforms.Translation), 0, 5);
+			Assert.Equal(("Pawn", ""), (LastBoard(chess)[4][3], LastBoard(chess)[6][3]));
+			Assert.False(chess.Get<bool>("whitePlay"));
+		}
+
+		[Fact]
+		public void CapturingTakesThePieceAndTakingAKingStartsANewBoard()
+		{
+			Move(chess, (6, 3), (4, 3));
+			Move(chess, (1, 4), (3, 4));
+			Move(chess, (4, 3), (3, 4));
+			Assert.Equal(new Vector3(1000), chess.Get<Chessman[,]>("Pawns")[0, 4].WorldTransforms.Translation);
+			Assert.True(Squares(chess, (3, 4))[0].IsWhite);
+			Assert.Equal(("Pawn", ""), (LastBoard(chess)[3][4], LastBoard(chess)[4][3]));
+
+			// God mode lets a knight reach the black king
+			chess.Press(Keys.G);
+			chess.Click(ChessmanAt(7, 1));
+			chess.Click(SquareAt(0, 3));
+			Assert.True(chess.Until(() => BoardsPrinted(chess) == 5));
+			Assert.Equal(("King", "Pawn", ""), (LastBoard(chess)[0][3], LastBoard(chess)[6][3], LastBoard(chess)[3][4]));
+			Assert.Equal(new Vector3(140, 0, 20), chess.Get<Chessman[,]>("Knights")[1, 0].WorldTransforms.Translation);
+
+			// the new game goes on from the start position
+			Move(chess, (6, 4), (4, 4));
+			Assert.Equal("Pawn", LastBoard(chess)[4][4]);
+		}
+
+		[Fact]
+		public void PawnOnTheLastRowIsPromotedByTheChosenKey()
+		{
+			chess.Press(Keys.G);
+			chess.Click(ChessmanAt(6, 0));
+			chess.Click(SquareAt(0, 0));
+			Assert.StartsWith("Your pawn is about to be upgraded", Message(chess));
+
+			int printed = BoardsPrinted(chess);
+			chess.Press(Keys.F1);
+			Assert.True(chess.Until(() => BoardsPrinted(chess) > printed));
+			Chessman promoted = chess.Get<Chessman[,]>("Pawns")[1, 0];
+			Assert.Equal(Force.Queen, promoted.Force);
+			Assert.Same(chess.Do(g => g.Content.Load<Model>(@"Models\WhiteQueen")), promoted.Model);
+
+			chess.Press(Keys.G);
+			Move(chess, (1, 7), (2, 7));
+			chess.Click(ChessmanAt(0, 0));
+			Assert.Equal(Squares(chess, (1, 1), (1, 0), (0, 1)), Highlighted(chess));
+		}
+
+		[Fact]
+		public void GKeyTogglesGodModeOncePerPress()
+		{
+			chess.Press(Keys.G, 400);
+			Assert.True(chess.Get<bool>("GodMode"));
+			Assert.StartsWith("God Mode is on!", Message(chess));
+
+			// any chessman of either side, to any empty or enemy square
+			chess.Click(ChessmanAt(0, 1));
+			Assert.Equal(48, Highlighted(chess).Length);
+			Assert.DoesNotContain(Squares(chess, (0, 0))[0], Highlighted(chess));
+
+			chess.Press(Keys.G, 400);
+			Assert.False(chess.Get<bool>("GodMode"));
+			Assert.Equal("God Mode is off. To turn it on again press G key.", Message(chess));
+		}
+
+		[Fact]
+		public void HelpIconShowsTheControls()
+		{
+			Rectangle window = chess.Do(g => g.Window.ClientBounds);
+			int width = chess.Do(g => g.GraphicsDevice.Viewport.Width);
+			chess.Click(new Point(window.X + width - 17, window.Y + 17));
+			Assert.StartsWith("G key:       Turns on/off God Mode", Message(chess));
+			Assert.True(chess.Get<bool>("TheUserClicked"));
+		}
+	}
+}

@@ -68,6 +68,10 @@ namespace ChessTests
 				}
 			}
 
+			// the projection keeps the window's width over its height: the board is drawn square
+			Matrix projection = chess.Get<Matrix>("ProjectionMatrix");
+			Assert.Equal(1024f / 768, projection.M22 / projection.M11, 3);
+
 			string[][] board = LastBoard(chess);
 			string[] backRow = { "Rook", "Knight", "Bishop", "King", "Queen", "Bishop", "Knight", "Rook" };
 			Assert.Equal(backRow, board[0]);

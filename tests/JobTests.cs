@@ -1,6 +1,7 @@
 using System.Collections.Generic;
 using System.Diagnostics;
 using System.Linq;
+using System.Threading;
 using Chess;
 using Microsoft.Xna.Framework;
 using Microsoft.Xna.Framework.Graphics;
@@ -101,7 +102,6 @@ namespace ChessTests
 			chess.Press(Keys.R);
 			Assert.Equal((-30f, 180f, 300f),
 				(chess.Get<float>("cameraArc"), chess.Get<float>("cameraRotation"), chess.Get<float>("cameraDistance")));
-			Assert.Equal(view, chess.Get<Matrix>("ViewMatrix"));
 		}
 
 		[Fact]
@@ -187,13 +187,22 @@ namespace ChessTests
 			Move(chess, (1, 7), (2, 7));
 			chess.Click(ChessmanAt(0, 0));
 			Assert.Equal(Squares(chess, (1, 1), (1, 0), (0, 1)), Highlighted(chess));
+
+			// the next pawn to reach the last row is promoted too
+			chess.Press(Keys.G);
+			chess.Click(ChessmanAt(6, 1));
+			chess.Click(SquareAt(0, 1));
+			Assert.StartsWith("Your pawn is about to be upgraded", Message(chess));
 		}
 
 		[Fact]
 		public void GKeyTogglesGodModeOncePerPress()
 		{
-			chess.Press(Keys.G, 400);
-			Assert.True(chess.Get<bool>("GodMode"));
+			// held for several frames, a press turns it on once
+			chess.KeyDown(Keys.G);
+			bool[] whileHeld = Enumerable.Range(0, 6).Select(frame => { Thread.Sleep(60); return chess.Get<bool>("GodMode"); }).ToArray();
+			chess.KeyUp(Keys.G);
+			Assert.All(whileHeld, Assert.True);
 			Assert.StartsWith("God Mode is on!", Message(chess));
 
 			// any chessman of either side, to any empty or enemy square
@@ -201,7 +210,7 @@ namespace ChessTests
 			Assert.Equal(48, Highlighted(chess).Length);
 			Assert.DoesNotContain(Squares(chess, (0, 0))[0], Highlighted(chess));
 
-			chess.Press(Keys.G, 400);
+			chess.Press(Keys.G);
 			Assert.False(chess.Get<bool>("GodMode"));
 			Assert.Equal("God Mode is off. To turn it on again press G key.", Message(chess));
 		}

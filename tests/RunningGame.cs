@@ -154,13 +154,24 @@ namespace ChessTests
 		/// <summary>Holds a key down from the first frame that sees it, for a while.</summary>
 		public void Press(Keys key, int milliseconds = 100)
 		{
-			string name = key.ToString().Length == 1 ? key.ToString().ToLower() : key.ToString();
-			Xdotool($"keydown {name}");
-			Until(() => Do(g => Keyboard.GetState().IsKeyDown(key)));
+			KeyDown(key);
 			Thread.Sleep(milliseconds);
-			Xdotool($"keyup {name}");
+			KeyUp(key);
+		}
+
+		public void KeyDown(Keys key)
+		{
+			Xdotool($"keydown {XdotoolName(key)}");
+			Until(() => Do(g => Keyboard.GetState().IsKeyDown(key)));
+		}
+
+		public void KeyUp(Keys key)
+		{
+			Xdotool($"keyup {XdotoolName(key)}");
 			Until(() => Do(g => Keyboard.GetState().IsKeyUp(key)));
 		}
+
+		static string XdotoolName(Keys key) => key.ToString().Length == 1 ? key.ToString().ToLower() : key.ToString();
 
 		static void Xdotool(string arguments)
 		{

@@ -544,6 +544,7 @@ namespace Chess
 									{
 										case Force.Pawn:
 											CurrentPosition = Pawns[SelectedI, SelectedJ].WorldTransforms.Translation;		// get current position
+											NotaPawn = false;																// a new selection, a new check
 											if (Pawns[SelectedI, SelectedJ].Force != Force.Pawn)							// if it's not a pawn 
 												NotaPawn = true;															// then you've got the wrong type
 											ForceToMove = Force.Pawn;

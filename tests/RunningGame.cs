@@ -43,6 +43,7 @@ namespace ChessTests
 					game = new ChessGame();
 					game.Components.Add(new FramePump(game, frameActions, running));
 					game.Run();
+					game.Dispose();
 				}
 				catch (Exception e)
 				{

@@ -27,32 +27,32 @@ namespace ChessTests
 		static Vector3 ChessmanAt(int I, int J) => new Vector3(I * 20, 10, J * 20);
 		static Vector3 SquareAt(int I, int J) => new Vector3(I * 20 + 7, 0, J * 20);
 
-		static string[][] LastBoard(RunningGame chess)
+		string[][] LastBoard()
 		{
 			string board = chess.Printed.Split("CHESSBOARD START").Last();
 			return board.Split('\n').Where(line => line.Contains('|')).Take(8)
 				.Select(line => line.Split('|').Take(8).Select(square => square.Trim()).ToArray()).ToArray();
 		}
 
-		static int BoardsPrinted(RunningGame chess) => chess.Printed.Split("CHESSBOARD END").Length - 1;
+		int BoardsPrinted() => chess.Printed.Split("CHESSBOARD END").Length - 1;
 
-		static string Message(RunningGame chess) => chess.Get<string>("lastMessage");
+		string Message() => chess.Get<string>("lastMessage");
 
-		static ChessboardSquare[] Highlighted(RunningGame chess) => chess.Get<List<ChessboardSquare>>("movesm").ToArray();
+		ChessboardSquare[] Highlighted() => chess.Get<List<ChessboardSquare>>("movesm").ToArray();
 
-		static ChessboardSquare[] Squares(RunningGame chess, params (int I, int J)[] squares)
+		ChessboardSquare[] Squares(params (int I, int J)[] squares)
 		{
 			ChessboardSquare[,] board = chess.Get<ChessboardSquare[,]>("Chessboard");
 			return squares.Select(s => board[s.I, s.J]).ToArray();
 		}
 
 		// clicks a chessman and then a square, and waits for the board the move prints
-		static void Move(RunningGame chess, (int I, int J) from, (int I, int J) to)
+		void Move((int I, int J) from, (int I, int J) to)
 		{
-			int printed = BoardsPrinted(chess);
+			int printed = BoardsPrinted();
 			chess.Click(ChessmanAt(from.I, from.J));
 			chess.Click(SquareAt(to.I, to.J));
-			Assert.True(chess.Until(() => BoardsPrinted(chess) > printed), "the move was not made");
+			Assert.True(chess.Until(() => BoardsPrinted() > printed), "the move was not made");
 		}
 
 		[Fact]
@@ -73,7 +73,7 @@ namespace ChessTests
 			Matrix projection = chess.Get<Matrix>("ProjectionMatrix");
 			Assert.Equal(1024f / 768, projection.M22 / projection.M11, 3);
 
-			string[][] board = LastBoard(chess);
+			string[][] board = LastBoard();
 			string[] backRow = { "Rook", "Knight", "Bishop", "King", "Queen", "Bishop", "Knight", "Rook" };
 			Assert.Equal(backRow, board[0]);
 			Assert.All(new[] { board[1], board[6] }, row => Assert.All(row, square => Assert.Equal("Pawn", square)));
@@ -117,55 +117,55 @@ namespace ChessTests
 		public void SelectingHighlightsLegalSquaresOfTheSideToPlay()
 		{
 			chess.Click(ChessmanAt(6, 3));
-			Assert.Equal(Squares(chess, (5, 3), (4, 3)), Highlighted(chess));
+			Assert.Equal(Squares((5, 3), (4, 3)), Highlighted());
 
 			chess.Click(ChessmanAt(1, 3));
-			Assert.Equal("It's the other player's turn.", Message(chess));
+			Assert.Equal("It's the other player's turn.", Message());
 
 			chess.Click(ChessmanAt(7, 0));
-			Assert.Equal("This pawn cannot move. Please select another one.", Message(chess));
+			Assert.Equal("This pawn cannot move. Please select another one.", Message());
 		}
 
 		[Fact]
 		public void MovingAnimatesThePiecePrintsTheBoardAndPassesTheTurn()
 		{
 			chess.Click(SquareAt(4, 3));
-			Assert.Equal("Please select a pawn first.", Message(chess));
+			Assert.Equal("Please select a pawn first.", Message());
 
 			chess.Click(ChessmanAt(6, 3));
 			chess.Click(SquareAt(3, 3));
-			Assert.Equal("This move is not available.", Message(chess));
+			Assert.Equal("This move is not available.", Message());
 
 			Stopwatch watch = Stopwatch.StartNew();
 			chess.Click(SquareAt(4, 3));
-			Assert.True(chess.Until(() => BoardsPrinted(chess) == 2));
+			Assert.True(chess.Until(() => BoardsPrinted() == 2));
 			Assert.InRange(watch.Elapsed.TotalSeconds, 0.5, 2.5);
 			Assert.InRange(Vector3.Distance(new Vector3(80, 0, 60), chess.Get<Chessman[,]>("Pawns")[1, 3].WorldTransforms.Translation), 0, 5);
-			Assert.Equal(("Pawn", ""), (LastBoard(chess)[4][3], LastBoard(chess)[6][3]));
+			Assert.Equal(("Pawn", ""), (LastBoard()[4][3], LastBoard()[6][3]));
 			Assert.False(chess.Get<bool>("whitePlay"));
 		}
 
 		[Fact]
 		public void CapturingTakesThePieceAndTakingAKingStartsANewBoard()
 		{
-			Move(chess, (6, 3), (4, 3));
-			Move(chess, (1, 4), (3, 4));
-			Move(chess, (4, 3), (3, 4));
+			Move((6, 3), (4, 3));
+			Move((1, 4), (3, 4));
+			Move((4, 3), (3, 4));
 			Assert.Equal(new Vector3(1000), chess.Get<Chessman[,]>("Pawns")[0, 4].WorldTransforms.Translation);
-			Assert.True(Squares(chess, (3, 4))[0].IsWhite);
-			Assert.Equal(("Pawn", ""), (LastBoard(chess)[3][4], LastBoard(chess)[4][3]));
+			Assert.True(Squares((3, 4))[0].IsWhite);
+			Assert.Equal(("Pawn", ""), (LastBoard()[3][4], LastBoard()[4][3]));
 
 			// God mode lets a knight reach the black king
 			chess.Press(Keys.G);
 			chess.Click(ChessmanAt(7, 1));
 			chess.Click(SquareAt(0, 3));
-			Assert.True(chess.Until(() => BoardsPrinted(chess) == 5));
-			Assert.Equal(("King", "Pawn", ""), (LastBoard(chess)[0][3], LastBoard(chess)[6][3], LastBoard(chess)[3][4]));
+			Assert.True(chess.Until(() => BoardsPrinted() == 5));
+			Assert.Equal(("King", "Pawn", ""), (LastBoard()[0][3], LastBoard()[6][3], LastBoard()[3][4]));
 			Assert.Equal(new Vector3(140, 0, 20), chess.Get<Chessman[,]>("Knights")[1, 0].WorldTransforms.Translation);
 
 			// the new game goes on from the start position
-			Move(chess, (6, 4), (4, 4));
-			Assert.Equal("Pawn", LastBoard(chess)[4][4]);
+			Move((6, 4), (4, 4));
+			Assert.Equal("Pawn", LastBoard()[4][4]);
 		}
 
 		[Fact]
@@ -174,25 +174,25 @@ namespace ChessTests
 			chess.Press(Keys.G);
 			chess.Click(ChessmanAt(6, 0));
 			chess.Click(SquareAt(0, 0));
-			Assert.StartsWith("Your pawn is about to be upgraded", Message(chess));
+			Assert.StartsWith("Your pawn is about to be upgraded", Message());
 
-			int printed = BoardsPrinted(chess);
+			int printed = BoardsPrinted();
 			chess.Press(Keys.F1);
-			Assert.True(chess.Until(() => BoardsPrinted(chess) > printed));
+			Assert.True(chess.Until(() => BoardsPrinted() > printed));
 			Chessman promoted = chess.Get<Chessman[,]>("Pawns")[1, 0];
 			Assert.Equal(Force.Queen, promoted.Force);
 			Assert.Same(chess.Do(g => g.Content.Load<Model>(@"Models\WhiteQueen")), promoted.Model);
 
 			chess.Press(Keys.G);
-			Move(chess, (1, 7), (2, 7));
+			Move((1, 7), (2, 7));
 			chess.Click(ChessmanAt(0, 0));
-			Assert.Equal(Squares(chess, (1, 1), (1, 0), (0, 1)), Highlighted(chess));
+			Assert.Equal(Squares((1, 1), (1, 0), (0, 1)), Highlighted());
 
 			// the next pawn to reach the last row is promoted too
 			chess.Press(Keys.G);
 			chess.Click(ChessmanAt(6, 1));
 			chess.Click(SquareAt(0, 1));
-			Assert.StartsWith("Your pawn is about to be upgraded", Message(chess));
+			Assert.StartsWith("Your pawn is about to be upgraded", Message());
 		}
 
 		[Fact]
@@ -203,16 +203,16 @@ namespace ChessTests
 			bool[] whileHeld = Enumerable.Range(0, 6).Select(frame => { Thread.Sleep(60); return chess.Get<bool>("GodMode"); }).ToArray();
 			chess.KeyUp(Keys.G);
 			Assert.All(whileHeld, Assert.True);
-			Assert.StartsWith("God Mode is on!", Message(chess));
+			Assert.StartsWith("God Mode is on!", Message());
 
 			// any chessman of either side, to any empty or enemy square
 			chess.Click(ChessmanAt(0, 1));
-			Assert.Equal(48, Highlighted(chess).Length);
-			Assert.DoesNotContain(Squares(chess, (0, 0))[0], Highlighted(chess));
+			Assert.Equal(48, Highlighted().Length);
+			Assert.DoesNotContain(Squares((0, 0))[0], Highlighted());
 
 			chess.Press(Keys.G);
 			Assert.False(chess.Get<bool>("GodMode"));
-			Assert.Equal("God Mode is off. To turn it on again press G key.", Message(chess));
+			Assert.Equal("God Mode is off. To turn it on again press G key.", Message());
 		}
 
 		[Fact]
@@ -221,7 +221,7 @@ namespace ChessTests
 			Rectangle window = chess.Do(g => g.Window.ClientBounds);
 			int width = chess.Do(g => g.GraphicsDevice.Viewport.Width);
 			chess.Click(new Point(window.X + width - 17, window.Y + 17));
-			Assert.StartsWith("G key:       Turns on/off God Mode", Message(chess));
+			Assert.StartsWith("G key:       Turns on/off God Mode", Message());
 			Assert.True(chess.Get<bool>("TheUserClicked"));
 		}
 	}

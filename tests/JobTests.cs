@@ -141,7 +141,8 @@ namespace ChessTests
 			Assert.True(chess.Until(() => BoardsPrinted() == 2));
 			Assert.InRange(watch.Elapsed.TotalSeconds, 0.5, 2.5);
 			Assert.InRange(Vector3.Distance(new Vector3(80, 0, 60), chess.Get<Chessman[,]>("Pawns")[1, 3].WorldTransforms.Translation), 0, 5);
-			Assert.Equal(("Pawn", ""), (LastBoard()[4][3], LastBoard()[6][3]));
+			string[][] board = LastBoard();
+			Assert.Equal(("Pawn", ""), (board[4][3], board[6][3]));
 			Assert.False(chess.Get<bool>("whitePlay"));
 		}
 
@@ -153,14 +154,16 @@ namespace ChessTests
 			Move((4, 3), (3, 4));
 			Assert.Equal(new Vector3(1000), chess.Get<Chessman[,]>("Pawns")[0, 4].WorldTransforms.Translation);
 			Assert.True(Squares((3, 4))[0].IsWhite);
-			Assert.Equal(("Pawn", ""), (LastBoard()[3][4], LastBoard()[4][3]));
+			string[][] board = LastBoard();
+			Assert.Equal(("Pawn", ""), (board[3][4], board[4][3]));
 
 			// God mode lets a knight reach the black king
 			chess.Press(Keys.G);
 			chess.Click(ChessmanAt(7, 1));
 			chess.Click(SquareAt(0, 3));
 			Assert.True(chess.Until(() => BoardsPrinted() == 5));
-			Assert.Equal(("King", "Pawn", ""), (LastBoard()[0][3], LastBoard()[6][3], LastBoard()[3][4]));
+			board = LastBoard();
+			Assert.Equal(("King", "Pawn", ""), (board[0][3], board[6][3], board[3][4]));
 			Assert.Equal(new Vector3(140, 0, 20), chess.Get<Chessman[,]>("Knights")[1, 0].WorldTransforms.Translation);
 
 			// the new game goes on from the start position

@@ -166,7 +166,9 @@ namespace ChessTests
 			Assert.Equal(("King", "Pawn", ""), (board[0][3], board[6][3], board[3][4]));
 			Assert.Equal(new Vector3(140, 0, 20), chess.Get<Chessman[,]>("Knights")[1, 0].WorldTransforms.Translation);
 
-			// the new game goes on from the start position
+			// the new game goes on from the start position, with nothing of the last move left and white to play
+			Assert.Equal((false, 0, 0), (chess.Get<bool>("FightCase"), chess.Get<System.Collections.IList>("Fights").Count, Highlighted().Length));
+			chess.Press(Keys.G);
 			Move((6, 4), (4, 4));
 			Assert.Equal("Pawn", LastBoard()[4][4]);
 		}

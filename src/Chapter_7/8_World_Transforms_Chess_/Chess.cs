@@ -657,6 +657,10 @@ namespace Chess
 												break;
 											case Force.King:
 												aChessmanIsSelected = false;
+												whitePlay = true;						// white begins the new game
+												FightCase = false;
+												Fights.Clear();
+												movesm.Clear();
 												this.Initialize();
 												return;									// a new game: the rest of this move belongs to the old board
 										}
@@ -1318,7 +1322,7 @@ namespace Chess
 
 				for (int J = 0; J < 2; J++)
 				{
-					Model model1 = Pawns[I, J].Model;
+					Model model1 = Knights[I, J].Model;
 					Matrix transformMatrix1 = Knights[I, J].WorldTransforms;
 
 					float? distance1 = RayIntersectsModel(cursorRay, model1, transformMatrix1,
@@ -1396,7 +1400,7 @@ namespace Chess
 					}
 				}
 
-				Model model2 = Rooks[I, 0].Model;
+				Model model2 = Kings[I, 0].Model;
 				Matrix transformMatrix2 = Kings[I, 0].WorldTransforms;
 
 				float? distance2 = RayIntersectsModel(cursorRay, model2, transformMatrix2,
@@ -1420,7 +1424,7 @@ namespace Chess
 
 				}
 
-				Model model3 = Rooks[I, 0].Model;
+				Model model3 = Queens[I, 0].Model;
 				Matrix transformMatrix3 = Queens[I, 0].WorldTransforms;
 
 				float? distance3 = RayIntersectsModel(cursorRay, model3, transformMatrix3,

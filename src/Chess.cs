@@ -55,7 +55,7 @@ namespace Chess
 		int? ItoMove;
 		int? JtoMove;
 
-		float TimeLost;
+		float MoveStartTime;
 
 		ChessboardSquare[,] Chessboard;
 		bool FightCase = false;
@@ -69,13 +69,13 @@ namespace Chess
 			 aChessmanIsSelected,
 			 aSquareIsSelected;
 
-		List<ChessboardSquare> movesm = new List<ChessboardSquare>();
+		List<ChessboardSquare> availableMoves = new List<ChessboardSquare>();
 
 		string lastMessage = "";
 
 		bool whitePlay = true,
 			 TheUserClicked = false,
-			 ThereIsaQueen = false;					// we need a flag to know that the pawn should be upgraded
+			 PawnShouldBeUpgraded = false;					// we need a flag to know that the pawn should be upgraded
 		Force PawnNewForce = Force.Pawn;
 		bool NotaPawn = false;
 		bool GodMode = false;
@@ -334,9 +334,9 @@ namespace Chess
 			{
 				for (int J = 0; J < 8; J++)
 				{
-					if (movesm.Count > 0 && movesm.Contains(Chessboard[I,J]))
+					if (availableMoves.Count > 0 && availableMoves.Contains(Chessboard[I,J]))
 					{
-						DrawAvailabeSquare(Squares[I, J].Model, Squares[I, J].WorldTransforms, Squares[I, J].AbsoluteBoneTransforms);
+						DrawAvailableSquare(Squares[I, J].Model, Squares[I, J].WorldTransforms, Squares[I, J].AbsoluteBoneTransforms);
 					}
 					else
 					{
@@ -366,7 +366,7 @@ namespace Chess
 			}
 		}
 
-		private void DrawAvailabeSquare(Model model, Matrix worldTransform, Matrix[] absoluteBoneTransforms)
+		private void DrawAvailableSquare(Model model, Matrix worldTransform, Matrix[] absoluteBoneTransforms)
 		{
 			foreach (ModelMesh mesh in model.Meshes)
 			{
@@ -494,28 +494,28 @@ namespace Chess
 			if (!(aChessmanIsSelected && aSquareIsSelected))	// the game cannnot make moves unless we have a chessman and then a square
 			{
 				CurrentKeyboardState = Keyboard.GetState();
-				if (ThereIsaQueen && PawnNewForce == Force.Pawn)
+				if (PawnShouldBeUpgraded && PawnNewForce == Force.Pawn)
 				{
 					lastMessage = "Your pawn is about to be upgraded to a force. Select:\nF1 for Queen, \nF2 for Rook, \nF3 for Bishop or\nF4 for Knight.";
 					if (CurrentKeyboardState.IsKeyDown(Keys.F1))
 					{
 						PawnNewForce = Force.Queen;
-						ThereIsaQueen = false;
+						PawnShouldBeUpgraded = false;
 					}
 					else if (CurrentKeyboardState.IsKeyDown(Keys.F2))
 					{
 						PawnNewForce = Force.Rook;
-						ThereIsaQueen = false;
+						PawnShouldBeUpgraded = false;
 					}
 					else if (CurrentKeyboardState.IsKeyDown(Keys.F3))
 					{
 						PawnNewForce = Force.Bishop;
-						ThereIsaQueen = false;
+						PawnShouldBeUpgraded = false;
 					}
 					else if (CurrentKeyboardState.IsKeyDown(Keys.F4))
 					{
 						PawnNewForce = Force.Knight;
-						ThereIsaQueen = false;
+						PawnShouldBeUpgraded = false;
 					}
 				}
 
@@ -527,7 +527,7 @@ namespace Chess
 				CurrentMouseState = Mouse.GetState();
 				#region Move Selection
 
-				if (CurrentMouseState.LeftButton == ButtonState.Pressed && mousePointsSomething && !ThereIsaQueen)
+				if (CurrentMouseState.LeftButton == ButtonState.Pressed && mousePointsSomething && !PawnShouldBeUpgraded)
 				{
 					TheUserClicked = true;
 
@@ -595,8 +595,8 @@ namespace Chess
 							ItoMove = SelectedI;												// this must be updated so we can know which chessman to move
 							JtoMove = SelectedJ;
 
-							movesm = GetAvailableMoves(SelectedForce.Value, CurrentPosition, isWhite);
-							if (movesm.Count == 0)												// then there are no available moves to make so we'll select another chessman
+							availableMoves = GetAvailableMoves(SelectedForce.Value, CurrentPosition, isWhite);
+							if (availableMoves.Count == 0)												// then there are no available moves to make so we'll select another chessman
 							{
 								lastMessage = "This pawn cannot move. Please select another one.";
 							}
@@ -617,23 +617,23 @@ namespace Chess
                         else
                         {
 							ChessboardSquare destination = Chessboard[SelectedI, SelectedJ];				                    // get the selected square
-							if (!movesm.Contains(destination))
+							if (!availableMoves.Contains(destination))
                             {
 								lastMessage = "This move is not available.";
 							}
 							else
                             {
-								bool skipthisStep = false;
+								bool isAFight = false;
 								if (FightCase)
                                 {
 									foreach (Fight f  in Fights)
                                     {
 										if (f.I == SelectedI && f.J == SelectedJ)
                                         {
-											skipthisStep = true;
+											isAFight = true;
 										}
                                     }
-									if (skipthisStep)
+									if (isAFight)
                                     {
 										int I = Chessboard[SelectedI, SelectedJ].ForceI;
 										int J = Chessboard[SelectedI, SelectedJ].ForceJ;
@@ -660,7 +660,7 @@ namespace Chess
 												whitePlay = true;						// white begins the new game
 												FightCase = false;
 												Fights.Clear();
-												movesm.Clear();
+												availableMoves.Clear();
 												this.Initialize();
 												return;									// a new game: the rest of this move belongs to the old board
 										}
@@ -673,11 +673,11 @@ namespace Chess
 
 								if (ForceToMove == Force.Pawn && !NotaPawn && ((SelectedI == 0 && Convert.ToBoolean(ItoMove)) || SelectedI == 7)
 									&& PawnNewForce == Force.Pawn)								// if it's a valid pawn move and is a pawn and god willing it can be upgraded
-									ThereIsaQueen = true;
+									PawnShouldBeUpgraded = true;
 								else
 								{
 									aSquareIsSelected = true;
-									TimeLost = (float)gameTime.TotalGameTime.TotalSeconds;
+									MoveStartTime = (float)gameTime.TotalGameTime.TotalSeconds;
 
 								}
 							}
@@ -688,7 +688,7 @@ namespace Chess
 				{
 					lastMessage = "";
 					aSquareIsSelected = true;
-					TimeLost = (float)gameTime.TotalGameTime.TotalSeconds;
+					MoveStartTime = (float)gameTime.TotalGameTime.TotalSeconds;
 				}
 			}
 
@@ -701,7 +701,7 @@ namespace Chess
                 float TimePassed,
                 fraction;
                 SpeedControl = 1f;
-                TimePassed = (float)gameTime.TotalGameTime.TotalSeconds - TimeLost;
+                TimePassed = (float)gameTime.TotalGameTime.TotalSeconds - MoveStartTime;
                 fraction = TimePassed / SpeedControl;
                 if (fraction > 1) {
                     bool b = Convert.ToBoolean(ItoMove);
@@ -717,7 +717,7 @@ namespace Chess
                     DestinationPosition = Vector3.Zero;
 
                     FightCase = false;
-                    movesm.Clear();
+                    availableMoves.Clear();
                 }
 
                 Vector3 NewPosition = Vector3.Lerp(CurrentPosition, DestinationPosition, fraction);
@@ -1322,18 +1322,18 @@ namespace Chess
 
 				for (int J = 0; J < 2; J++)
 				{
-					Model model1 = Knights[I, J].Model;
-					Matrix transformMatrix1 = Knights[I, J].WorldTransforms;
+					Model model = Knights[I, J].Model;
+					Matrix transformMatrix = Knights[I, J].WorldTransforms;
 
-					float? distance1 = RayIntersectsModel(cursorRay, model1, transformMatrix1,
+					float? distance = RayIntersectsModel(cursorRay, model, transformMatrix,
 														 out insideBoundingSphere);
 
 					if (insideBoundingSphere)
 						mousePointsSomething = true;
 
-					if (distance1.HasValue && distance1 < minDist)
+					if (distance.HasValue && distance < minDist)
 					{
-						minDist = distance1.Value;
+						minDist = distance.Value;
 
 						if (I == 0)
 							pickedModelName = "Black Knight";
@@ -1400,18 +1400,18 @@ namespace Chess
 					}
 				}
 
-				Model model2 = Kings[I, 0].Model;
-				Matrix transformMatrix2 = Kings[I, 0].WorldTransforms;
+				Model kingModel = Kings[I, 0].Model;
+				Matrix kingTransformMatrix = Kings[I, 0].WorldTransforms;
 
-				float? distance2 = RayIntersectsModel(cursorRay, model2, transformMatrix2,
+				float? kingDistance = RayIntersectsModel(cursorRay, kingModel, kingTransformMatrix,
 													 out insideBoundingSphere);
 
 				if (insideBoundingSphere)
 					mousePointsSomething = true;
 
-				if (distance2.HasValue && distance2 < minDist)
+				if (kingDistance.HasValue && kingDistance < minDist)
 				{
-					minDist = distance2.Value;
+					minDist = kingDistance.Value;
 
 					if (I == 0)
 						pickedModelName = "The Black King";
@@ -1424,18 +1424,18 @@ namespace Chess
 
 				}
 
-				Model model3 = Queens[I, 0].Model;
-				Matrix transformMatrix3 = Queens[I, 0].WorldTransforms;
+				Model queenModel = Queens[I, 0].Model;
+				Matrix queenTransformMatrix = Queens[I, 0].WorldTransforms;
 
-				float? distance3 = RayIntersectsModel(cursorRay, model3, transformMatrix3,
+				float? queenDistance = RayIntersectsModel(cursorRay, queenModel, queenTransformMatrix,
 													 out insideBoundingSphere);
 
 				if (insideBoundingSphere)
 					mousePointsSomething = true;
 
-				if (distance3.HasValue && distance3 < minDist)
+				if (queenDistance.HasValue && queenDistance < minDist)
 				{
-					minDist = distance3.Value;
+					minDist = queenDistance.Value;
 
 					if (I == 0)
 						pickedModelName = "The Black Queen";

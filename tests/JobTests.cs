@@ -38,7 +38,7 @@ namespace ChessTests
 
 		string Message() => chess.Get<string>("lastMessage");
 
-		ChessboardSquare[] Highlighted() => chess.Get<List<ChessboardSquare>>("movesm").ToArray();
+		ChessboardSquare[] Highlighted() => chess.Get<List<ChessboardSquare>>("availableMoves").ToArray();
 
 		ChessboardSquare[] Squares(params (int I, int J)[] squares)
 		{

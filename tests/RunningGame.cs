@@ -71,7 +71,7 @@ namespace ChessTests
 		{
 			foreach (KeyValuePair<FieldInfo, object> start in startValues)
 				start.Key.SetValue(g, start.Value);
-			foreach (string list in new[] { "movesm", "Fights" })
+			foreach (string list in new[] { "availableMoves", "Fights" })
 				Field(list).SetValue(g, Activator.CreateInstance(Field(list).FieldType));
 			console.GetStringBuilder().Clear();
 			return Call<object>("Initialize");

@@ -572,23 +572,23 @@ namespace Chess
 									}
 									break;
 								case Force.Knight:
-									CurrentPosition = Knights[SelectedI, SelectedJ].WorldTransforms.Translation; ;
+									CurrentPosition = Knights[SelectedI, SelectedJ].WorldTransforms.Translation;
 									ForceToMove = Force.Knight;
 									break;
 								case Force.Bishop:
-									CurrentPosition = Bishops[SelectedI, SelectedJ].WorldTransforms.Translation; ;
+									CurrentPosition = Bishops[SelectedI, SelectedJ].WorldTransforms.Translation;
 									ForceToMove = Force.Bishop;
 									break;
 								case Force.Rook:
-									CurrentPosition = Rooks[SelectedI, SelectedJ].WorldTransforms.Translation; ;
+									CurrentPosition = Rooks[SelectedI, SelectedJ].WorldTransforms.Translation;
 									ForceToMove = Force.Rook;
 									break;
 								case Force.Queen:
-									CurrentPosition = Queens[SelectedI, SelectedJ].WorldTransforms.Translation; ;
+									CurrentPosition = Queens[SelectedI, SelectedJ].WorldTransforms.Translation;
 									ForceToMove = Force.Queen;
 									break;
 								case Force.King:
-									CurrentPosition = Kings[SelectedI, SelectedJ].WorldTransforms.Translation; ;
+									CurrentPosition = Kings[SelectedI, SelectedJ].WorldTransforms.Translation;
 									ForceToMove = Force.King;
 									break;
 							}
@@ -641,19 +641,19 @@ namespace Chess
 										switch (f)
 										{
 											case Force.Pawn:
-												Pawns[I, J].WorldTransforms = Matrix.CreateTranslation((float)CameraMaxDistance, (float)CameraMaxDistance, (float)CameraMaxDistance);
+												Pawns[I, J].WorldTransforms = Matrix.CreateTranslation(CameraMaxDistance, CameraMaxDistance, CameraMaxDistance);
 												break;
 											case Force.Knight:
-												Knights[I, J].WorldTransforms = Matrix.CreateTranslation((float)CameraMaxDistance, (float)CameraMaxDistance, (float)CameraMaxDistance);
+												Knights[I, J].WorldTransforms = Matrix.CreateTranslation(CameraMaxDistance, CameraMaxDistance, CameraMaxDistance);
 												break;
 											case Force.Bishop:
-												Bishops[I, J].WorldTransforms = Matrix.CreateTranslation((float)CameraMaxDistance, (float)CameraMaxDistance, (float)CameraMaxDistance);
+												Bishops[I, J].WorldTransforms = Matrix.CreateTranslation(CameraMaxDistance, CameraMaxDistance, CameraMaxDistance);
 												break;
 											case Force.Rook:
-												Rooks[I, J].WorldTransforms = Matrix.CreateTranslation((float)CameraMaxDistance, (float)CameraMaxDistance, (float)CameraMaxDistance);
+												Rooks[I, J].WorldTransforms = Matrix.CreateTranslation(CameraMaxDistance, CameraMaxDistance, CameraMaxDistance);
 												break;
 											case Force.Queen:
-												Queens[I, J].WorldTransforms = Matrix.CreateTranslation((float)CameraMaxDistance, (float)CameraMaxDistance, (float)CameraMaxDistance);
+												Queens[I, J].WorldTransforms = Matrix.CreateTranslation(CameraMaxDistance, CameraMaxDistance, CameraMaxDistance);
 												break;
 											case Force.King:
 												aChessmanIsSelected = false;
@@ -704,8 +704,7 @@ namespace Chess
                 TimePassed = (float)gameTime.TotalGameTime.TotalSeconds - MoveStartTime;
                 fraction = TimePassed / SpeedControl;
                 if (fraction > 1) {
-                    bool b = Convert.ToBoolean(ItoMove);
-                    UpdateChessboard(ForceToMove.Value, CurrentPosition, DestinationPosition, b, ItoMove.Value, JtoMove.Value);
+                    UpdateChessboard(ForceToMove.Value, CurrentPosition, DestinationPosition, Convert.ToBoolean(ItoMove), ItoMove.Value, JtoMove.Value);
                     whitePlay = !whitePlay;
 
                     fraction = 1.0f;							// next line is an update as we did above and we don't want the cube to leave the board						
@@ -953,9 +952,7 @@ namespace Chess
 
 		private List<ChessboardSquare> QueensMoves(int I, int J, bool isWhite)
 		{
-			List<ChessboardSquare> moves = new List<ChessboardSquare>();
-
-			moves = BishopsMoves(I, J, isWhite);
+			List<ChessboardSquare> moves = BishopsMoves(I, J, isWhite);
 			moves.AddRange(RooksMoves(I, J, isWhite));  
 			return moves;
 		}

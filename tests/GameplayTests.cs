@@ -10,13 +10,13 @@ using Xunit;
 
 namespace ChessTests
 {
-	/// <summary>One test for each job the game offers, played in a new game with the mouse and keys.</summary>
+	/// <summary>One test for each thing the game offers, played in a new game with the mouse and keys.</summary>
 	[Collection("Chess")]
-	public class JobTests
+	public class GameplayTests
 	{
 		readonly RunningGame chess;
 
-		public JobTests(RunningGame chess)
+		public GameplayTests(RunningGame chess)
 		{
 			this.chess = chess;
 			chess.NewGame();
